@@ -27,6 +27,12 @@ internal class OutParam : NetPlugin.IOutParameter
 		return m_strValue;
 	}
 
+	public bool SetValue(string strNewValue)
+	{
+		m_strValue = strNewValue;
+		return true;
+	}
+
 	public string GetName()
 	{
 		return m_strVarName;

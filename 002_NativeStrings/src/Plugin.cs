@@ -2,7 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 
 [StructLayout(LayoutKind.Sequential, Size = 128)]
-internal struct Plugin
+internal partial struct Plugin
 {
 	[StructLayout(LayoutKind.Sequential, Size = 4)]
 	[CLSCompliant(false)]

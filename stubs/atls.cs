@@ -1,0 +1,9 @@
+// Stand-in for the ATL module list of the native image: one module, this one, whose instance is the
+// handle kept at byte 4 of its CAtlBaseModule.
+internal partial class Module1
+{
+    public static unsafe HINSTANCE__* GetHInstanceAt(NativeStrings.CAtlBaseModule* p0, int p1)
+    {
+        return p1 == 0 ? *(HINSTANCE__**)((byte*)p0 + 4) : null;
+    }
+}

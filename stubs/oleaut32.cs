@@ -1,0 +1,14 @@
+// Stand-in for the oleaut32 call that the module makes: a BSTR is freed as the runtime's BSTR.
+using System;
+using System.Runtime.InteropServices;
+
+internal partial class Module1
+{
+    public static unsafe void SysFreeString(char* p0)
+    {
+        if (p0 != null)
+        {
+            Marshal.FreeBSTR((IntPtr)p0);
+        }
+    }
+}
