@@ -896,11 +896,11 @@ internal partial class Module1
 
     internal static unsafe int CompareWideStrings(char* pszA, char* pszB)
     {
-        // Compares UTF-16 units read as signed shorts, so units at 0x8000 and above order below
-        // ASCII. Returns 1 or -1 at the first difference and 0 when both end together. A shorter A
-        // counts as smaller, because its terminator reads as 0.
-        short left = *(short*)pszA;
-        short right = *(short*)pszB;
+        // Compares UTF-16 units read as unsigned shorts (ordinal), so units at 0x8000 and above
+        // order above ASCII. Returns 1 or -1 at the first difference and 0 when both end together.
+        // A shorter A counts as smaller, because its terminator reads as 0.
+        ushort left = *(ushort*)pszA;
+        ushort right = *(ushort*)pszB;
         char* current = pszB;
         if (left >= right)
         {
@@ -920,8 +920,8 @@ internal partial class Module1
                 }
 
                 current++;
-                left = *(short*)((byte*)current + offset);
-                right = *(short*)current;
+                left = *(ushort*)((byte*)current + offset);
+                right = *(ushort*)current;
             } while (left >= right);
         }
         return -1;
@@ -1325,8 +1325,8 @@ internal partial class Module1
         {
             zk(-2147467259);
         }
-        // Returns true when the strings differ.
-        return 0 != CompareWideStrings(*(char**)str1, psz2);
+        // Returns true when the strings are equal.
+        return 0 == CompareWideStrings(*(char**)str1, psz2);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
