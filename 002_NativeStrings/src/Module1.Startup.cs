@@ -21,11 +21,12 @@ internal partial class Module1
     [FixedAddressValueType]
     internal static uint kp;
 
+    // Mono 6.8 (32-bit) aborts on any pointer-to-function-pointer type: the lists are void**.
     [FixedAddressValueType]
-    internal static unsafe delegate*<void>* kq;
+    internal static unsafe void** kq;
 
     [FixedAddressValueType]
-    internal static unsafe delegate*<void>* kr;
+    internal static unsafe void** kr;
 
     [FixedAddressValueType]
     internal static uint __native_dllmain_reason = uint.MaxValue;

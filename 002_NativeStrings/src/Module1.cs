@@ -41,10 +41,10 @@ internal partial class Module1
     internal static b.ExitList ExitListState;
 
     [FixedAddressValueType]
-    internal static unsafe delegate*<void>* __onexitbegin_app_domain;
+    internal static unsafe void** __onexitbegin_app_domain;
 
     [FixedAddressValueType]
-    internal static unsafe delegate*<void>* __onexitend_app_domain;
+    internal static unsafe void** __onexitend_app_domain;
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
@@ -496,7 +496,7 @@ internal partial class Module1
             // 128 bytes hold 32 four-byte entries. Begin and end are equal, which means the list
             // is empty, and both are stored encoded.
             IntPtr block = Marshal.AllocHGlobal(128);
-            kq = (delegate*<void>*)_encode_pointer(block.ToPointer());
+            kq = (void**)_encode_pointer(block.ToPointer());
             kr = kq;
             kp = 32U;
             result = 1;
@@ -513,7 +513,7 @@ internal partial class Module1
             // Same 32-entry empty list as _initatexit_m. This one returns 1 even when
             // initialization did not succeed.
             IntPtr block = Marshal.AllocHGlobal(128);
-            __onexitbegin_app_domain = (delegate*<void>*)_encode_pointer(block.ToPointer());
+            __onexitbegin_app_domain = (void**)_encode_pointer(block.ToPointer());
             __onexitend_app_domain = __onexitbegin_app_domain;
             __exit_list_size_app_domain = 32U;
         }
