@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 
 internal partial class Module1
 {
@@ -37,22 +39,204 @@ internal partial class Module1
     [FixedAddressValueType]
     internal static __enative_startup_state __native_startup_state;
 
-    internal static bool xj() => throw new NotImplementedException();
-    internal static bool xk() => throw new NotImplementedException();
-    internal static void xn() => throw new NotImplementedException();
-    internal static unsafe void yb(b.LanguageSupport* h) => throw new NotImplementedException();
-    internal static void ye() => throw new NotImplementedException();
-    internal static void yo() => throw new NotImplementedException();
-    internal static bool yp() => throw new NotImplementedException();
-    internal static void yt() => throw new NotImplementedException();
-    internal static void abp() => throw new NotImplementedException();
-    internal static unsafe void zb(b.ExitList* h, object value) => throw new NotImplementedException();
-    internal static unsafe int _atexit_m(delegate*<void> func) => throw new NotImplementedException();
-    internal static unsafe int _atexit_m_appdomain(delegate*<void> func) => throw new NotImplementedException();
-    internal static void _app_exit_callback() => throw new NotImplementedException();
-    internal static void _exit_callback() => throw new NotImplementedException();
-    public static void ThrowModuleLoadException(string p0, Exception p1) => throw new NotImplementedException();
-    public static void ThrowModuleLoadException(string p0) => throw new NotImplementedException();
-    public static void ThrowNestedModuleLoadException(Exception p0, Exception p1) => throw new NotImplementedException();
-    public static void RegisterModuleUninitializer(EventHandler p0) => throw new NotImplementedException();
+    // The module has both parts: per-process (its exit list) and native (its start-up state).
+    internal static bool xj() => true;
+
+    internal static bool xk() => true;
+
+    // Outside the default domain: the default domain's part of the start.
+    internal static void xn()
+    {
+        StartNativeState();
+        StartModuleExitList();
+    }
+
+    internal static unsafe void yb(b.LanguageSupport* h)
+    {
+        if (AppDomain.CurrentDomain.IsDefaultAppDomain())
+        {
+            SetGCHandleTarget((HandleSlot*)h, "The C++ module failed to load during native initialization.\n");
+            StartNativeState();
+            SetGCHandleTarget((HandleSlot*)h, "The C++ module failed to load during process initialization.\n");
+            StartModuleExitList();
+        }
+        else if (NeedsStartupCleanup())
+        {
+            FailAppDomainInit(h);
+        }
+        // The domain's exit list, set up again after each exit event (yt resets UnloadProgress).
+        SetGCHandleTarget((HandleSlot*)h, "The C++ module failed to load during appdomain initialization.\n");
+        if (UnloadProgress == b.Progress.State.Uninitialized)
+        {
+            UnloadProgress = b.Progress.State.Started;
+            _initatexit_app_domain();
+            RegisterAppDomainAtexit();
+            UnloadProgress = b.Progress.State.Completed;
+        }
+        if (ExitHandlersRegistered == 0)
+        {
+            RegisterUnloadEvents(h);
+            ExitHandlersRegistered = 1;
+            jz = true;
+        }
+    }
+
+    // Native start-up state, once per process. Refused (R6031) while DllMain attaches or detaches.
+    private static void StartNativeState()
+    {
+        StartupProgress = b.Progress.State.Started;
+        if (!IsNativeShutdownPending())
+        {
+            throw new InvalidOperationException("R6031 - Attempt to initialize the CRT more than once.");
+        }
+        ka = true;
+        if (__native_startup_state == __enative_startup_state.__uninitialized)
+        {
+            // No native initialisers run between: the module has none.
+            __native_startup_state = __enative_startup_state.__initializing;
+            __native_startup_state = __enative_startup_state.__initialized;
+            kj = true;
+        }
+        StartupProgress = b.Progress.State.Completed;
+    }
+
+    // The module's exit list, once per process, with the module's cleanup as its first entry.
+    private static void StartModuleExitList()
+    {
+        ShutdownProgress = b.Progress.State.Started;
+        if (!jy)
+        {
+            _initatexit_m();
+            RegisterAtexitCleanup();
+            jy = true;
+        }
+        ShutdownProgress = b.Progress.State.Completed;
+    }
+
+    // The last live start: the module's list and native state, once unload handlers were registered.
+    internal static unsafe void ye()
+    {
+        if (IsCallbackRegistered())
+        {
+            OnAppDomainUnloadCleanup(null);
+        }
+    }
+
+    // The exit lists' lock: an object held by the GC handle in ExitListState.
+    internal static unsafe void yo()
+    {
+        fixed (b.ExitList* slot = &ExitListState)
+        {
+            SetExitListValue(slot, new object());
+        }
+    }
+
+    internal static bool yp() => ExitListLock() != null;
+
+    private static unsafe object ExitListLock()
+    {
+        fixed (b.ExitList* slot = &ExitListState)
+        {
+            ValueType handle = GetExitListValue(slot);
+            return handle == null ? null : ((GCHandle)handle).Target;
+        }
+    }
+
+    // The domain's cleanup: its start-up state as before a first start, so a later start works.
+    internal static void yt()
+    {
+        ResetExitHandlersRegistered();
+        ResetAppExitEntered();
+        ResetStartupProgress();
+        ResetShutdownProgress();
+        ResetUnloadProgress();
+    }
+
+    // The module's cleanup: frees the lock; the next _initatexit_m sets up a new one.
+    internal static unsafe void abp()
+    {
+        fixed (b.ExitList* slot = &ExitListState)
+        {
+            FreeGCHandle((HandleSlot*)slot);
+        }
+    }
+
+    // The slot's handle gets the value; a slot holding 0 gets a new handle.
+    internal static unsafe void zb(b.ExitList* h, object value)
+    {
+        if (*(int*)h == 0)
+        {
+            *(int*)h = (int)GCHandle.ToIntPtr(GCHandle.Alloc(value));
+            return;
+        }
+        GCHandle handle = (GCHandle)GetExitListValue(h);
+        handle.Target = value;
+    }
+
+    internal static unsafe int _atexit_m(delegate*<void> func) => AppendExitList(ref kq, ref kr, ref kp, func);
+
+    internal static unsafe int _atexit_m_appdomain(delegate*<void> func) =>
+        AppendExitList(ref __onexitbegin_app_domain, ref __onexitend_app_domain, ref __exit_list_size_app_domain, func);
+
+    internal static unsafe void _app_exit_callback() =>
+        RunExitList(ref __onexitbegin_app_domain, ref __onexitend_app_domain, ref __exit_list_size_app_domain);
+
+    internal static unsafe void _exit_callback() => RunExitList(ref kq, ref kr, ref kp);
+
+    // Appends func, encoded; a full block doubles. -1 when the list is not set up.
+    private static unsafe int AppendExitList(ref void** begin, ref void** end, ref uint size, delegate*<void> func)
+    {
+        if (size == 0U)
+        {
+            return -1;
+        }
+        lock (ExitListLock())
+        {
+            void** first = (void**)_decode_pointer(begin);
+            int count = (int)((void**)_decode_pointer(end) - first);
+            if (count == size)
+            {
+                first = (void**)Marshal.ReAllocHGlobal((IntPtr)first, (IntPtr)(2 * size * sizeof(void*)));
+                begin = (void**)_encode_pointer(first);
+                size *= 2U;
+            }
+            first[count] = _encode_pointer(func);
+            end = (void**)_encode_pointer(first + count + 1);
+        }
+        return 0;
+    }
+
+    // Last registered first; each entry leaves the list before it runs. Then the block is freed.
+    private static unsafe void RunExitList(ref void** begin, ref void** end, ref uint size)
+    {
+        if (size == 0U)
+        {
+            return;
+        }
+        void** last;
+        while ((last = (void**)_decode_pointer(end)) != _decode_pointer(begin))
+        {
+            end = (void**)_encode_pointer(last - 1);
+            ((delegate*<void>)_decode_pointer(last[-1]))();
+        }
+        Marshal.FreeHGlobal((IntPtr)_decode_pointer(begin));
+        begin = end = (void**)_encode_pointer(null);
+        size = 0U;
+    }
+
+    // A failed stage: its message, and the cause.
+    public static void ThrowModuleLoadException(string p0, Exception p1) => throw new FileLoadException(p0, p1);
+
+    public static void ThrowModuleLoadException(string p0) => throw new FileLoadException(p0);
+
+    // The cleanup after a failed start failed too: both exceptions.
+    public static void ThrowNestedModuleLoadException(Exception p0, Exception p1) => throw new AggregateException(
+        "A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", p0, p1);
+
+    // Runs the handler when the domain unloads or the process exits.
+    public static void RegisterModuleUninitializer(EventHandler p0)
+    {
+        AppDomain.CurrentDomain.DomainUnload += p0;
+        AppDomain.CurrentDomain.ProcessExit += p0;
+    }
 }
