@@ -120,7 +120,23 @@ internal partial class Module1
         {
             return 34;
         }
-        Buffer.MemoryCopy(p2, p0, p1, p3);
+        // Copies from the end when the destination lies above the source, so overlap is safe.
+        byte* destination = (byte*)p0;
+        byte* source = (byte*)p2;
+        if (destination > source)
+        {
+            for (uint index = p3; index > 0U; index--)
+            {
+                destination[index - 1U] = source[index - 1U];
+            }
+        }
+        else
+        {
+            for (uint index = 0U; index < p3; index++)
+            {
+                destination[index] = source[index];
+            }
+        }
         return 0;
     }
 

@@ -26,8 +26,9 @@ internal struct CProxy
 
 /// <summary>
 /// One plug-in call: +0 the condition code pointer, +4 the MethodInfo handle, +8 the instance
-/// handle, +12 the OutParamArray, +24 the reply target (0: the attached projector), +28 the Plugin,
-/// +64 the parameter array handle.
+/// handle, +12 the OutParamArray, +24 the reply window and +28 the reply CDataList (0: the attached
+/// projector's), +32 the Plugin, +36 the condition code, +40 the async flag byte, +64 the parameter
+/// array handle.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 68)]
 internal struct NCIParameters

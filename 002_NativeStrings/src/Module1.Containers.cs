@@ -129,25 +129,32 @@ internal partial class Module1
         // A 48-byte value inline makes a 60-byte entry.
         int* entry = FindOrAddEntry((int*)h, HashString(key), (int*)key, true, 60U,
             (delegate*<int*, uint, uint, int*>)(delegate*<CommandMap.CPlex**, uint, uint, CommandMap.CPlex*>)&AllocCommandPlex, out bool added);
-        byte* value = (byte*)(entry + 3);
         if (added)
         {
-            // Empty strings at 0, 4, 8, 16, 20 and 24, flag bytes 12, 28 and 29 clear, a
-            // MethodInfo handle at 32 and an empty parameter array at 36.
-            for (int offset = 0; offset < 28; offset += 4)
-            {
-                if (offset != 12)
-                {
-                    InitEmptyString((StringBuffer*)(value + offset));
-                }
-            }
-            *(value + 12) = 0;
-            *(value + 28) = 0;
-            *(value + 29) = 0;
-            AllocMethodHandle((MethodInfoHandle*)(value + 32));
-            InitManifestArray((ManifestArray*)(value + 36));
+            InitManifestCommands((Plugin.ManifestDataCommands*)(entry + 3));
         }
-        return (Plugin.ManifestDataCommands*)value;
+        return (Plugin.ManifestDataCommands*)(entry + 3);
+    }
+
+    /// <summary>
+    /// Constructs raw storage: empty strings at 0, 4, 8, 16, 20 and 24, flag bytes 12, 28 and 29
+    /// clear, a MethodInfo handle at 32 and an empty parameter array at 36.
+    /// </summary>
+    internal static unsafe void InitManifestCommands(Plugin.ManifestDataCommands* h)
+    {
+        byte* value = (byte*)h;
+        for (int offset = 0; offset < 28; offset += 4)
+        {
+            if (offset != 12)
+            {
+                InitEmptyString((StringBuffer*)(value + offset));
+            }
+        }
+        *(value + 12) = 0;
+        *(value + 28) = 0;
+        *(value + 29) = 0;
+        AllocMethodHandle((MethodInfoHandle*)(value + 32));
+        InitManifestArray((ManifestArray*)(value + 36));
     }
 
     internal static unsafe Plugin.RootObject* aol(RootObjectMap* h, CStringHandle* key)

@@ -1021,7 +1021,7 @@ internal partial class Module1
     internal static unsafe int GetProxyDataListCount(CProxy.CDataList* h)
     {
         // The list count is the int at offset 4.
-        return *((int*)h + 4);
+        return *(int*)((byte*)h + 4);
     }
 
     internal static unsafe void* DestroyProxyData(CProxy.CData* h, uint p)
