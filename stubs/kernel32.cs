@@ -39,14 +39,6 @@ internal partial class Module1
         return 1;
     }
 
-    public static unsafe int CloseHandle(void* p0)
-    {
-        GCHandle handle = GCHandle.FromIntPtr((IntPtr)p0);
-        ((IDisposable)handle.Target).Dispose();
-        handle.Free();
-        return 1;
-    }
-
     public static unsafe HRSRC__* FindResourceW(HINSTANCE__* p0, char* p1, char* p2) => null;
 
     public static unsafe HRSRC__* FindResourceExW(HINSTANCE__* p0, char* p1, char* p2, ushort p3) => null;

@@ -1,5 +1,5 @@
 // Stand-in for the C runtime (msvcrt) functions that the module calls: heap memory, the checked
-// copies, UTF-16 string helpers, pointer encoding and _cexit, in managed code.
+// copies, iswspace and _wcslwr_s, pointer encoding and _cexit, in managed code.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -135,29 +135,6 @@ internal partial class Module1
             for (uint index = 0U; index < p3; index++)
             {
                 destination[index] = source[index];
-            }
-        }
-        return 0;
-    }
-
-    public static unsafe char* wcsstr(char* p0, char* p1)
-    {
-        int index = new string(p0).IndexOf(new string(p1), StringComparison.Ordinal);
-        return index < 0 ? null : p0 + index;
-    }
-
-    /// <summary>
-    /// Compares at most p2 UTF-16 units after lowering each; the first difference decides.
-    /// </summary>
-    public static unsafe int _wcsnicmp(char* p0, char* p1, uint p2)
-    {
-        for (uint index = 0U; index < p2; index++)
-        {
-            int left = char.ToLowerInvariant(p0[index]);
-            int right = char.ToLowerInvariant(p1[index]);
-            if (left != right || left == 0)
-            {
-                return left - right;
             }
         }
         return 0;
