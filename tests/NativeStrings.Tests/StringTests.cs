@@ -90,12 +90,15 @@ public unsafe class StringTests
 	public void TrimWhitespaceTrimsBothEndsAndLeavesTheSharer()
 	{
 		int a, b;
-		Set(&a, " \t a b  ");
+		Set(&a, " \t the quick brown fox  ");
 		Module1.AssignString((CStringHandle*)&b, (CStringHandle*)&a);
 		Module1.TrimWhitespace((CStringHandle*)&b);
-		Assert.Equal("a b", Text(&b));
-		Assert.Equal(3, Header(&b)[1]);
-		Assert.Equal(" \t a b  ", Text(&a));
+		Assert.Equal("the quick brown fox", Text(&b));
+		Assert.Equal(19, Header(&b)[1]);
+		Assert.Equal(" \t the quick brown fox  ", Text(&a));
+		// Now a holds its buffer alone and the characters move down within it.
+		Module1.TrimWhitespace((CStringHandle*)&a);
+		Assert.Equal("the quick brown fox", Text(&a));
 		Release(&a);
 		Release(&b);
 	}
