@@ -59,7 +59,7 @@ internal partial class Module1
     {
         fixed (char* chars = strValue)
         {
-            akv((StringBuffer*)h, chars, strValue.Length);
+            AssignWideString(h, chars);
         }
     }
 
@@ -372,7 +372,7 @@ internal partial class Module1
     {
         fixed (char* chars = strText)
         {
-            age((StringBuffer*)h, chars, strText.Length);
+            AppendWideString(h, chars);
         }
     }
 
