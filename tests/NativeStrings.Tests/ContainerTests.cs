@@ -151,7 +151,7 @@ public unsafe class ContainerTests
 		Assert.Equal(1, map[2]);
 		int* found = (int*)Module1.FindCommandMapValue((CommandMap*)map, (CStringHandle*)command);
 		Assert.Equal("Run", Text(found));
-		Assert.Equal(1, found[3]);
+		Assert.Equal(1, ((byte*)found)[12]);
 		Assert.Equal("p", NameAt((ManifestArray*)(found + 9), 0));
 		Assert.True(Module1.FindCommandMapValue((CommandMap*)map, (CStringHandle*)(command + 1)) == null);
 		Module1.FreeCommandMap((CommandMap*)map);
