@@ -1361,8 +1361,8 @@ internal partial class Module1
         {
             zk(-2147467259);
         }
-        // True when str2 sorts at or after psz1.
-        return CompareWideStrings(*(char**)str2, psz1) >= 0;
+        // True when psz1 sorts at or after str2.
+        return CompareWideStrings(*(char**)str2, psz1) <= 0;
     }
 
     internal static unsafe char* GetStringBuffer(NativeStrings.StringBuffer* h)

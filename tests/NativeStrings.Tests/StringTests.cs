@@ -130,6 +130,19 @@ public unsafe class StringTests
 	}
 
 	[Fact]
+	public void IsNotLessThanStringIsTrueWhenThePlainStringSortsAtOrAfter()
+	{
+		int a;
+		Set(&a, "abc");
+		fixed (char* later = "abd", earlier = "abb")
+		{
+			Assert.True(Module1.IsNotLessThanString(later, (CStringHandle*)&a));
+			Assert.False(Module1.IsNotLessThanString(earlier, (CStringHandle*)&a));
+		}
+		Release(&a);
+	}
+
+	[Fact]
 	public void CompareWideStringsOrdersHighUnitsAfterAscii()
 	{
 		fixed (char* high = "\uFF21", ascii = "A")
