@@ -102,7 +102,7 @@ internal partial class Module1
         return chain;
     }
 
-    internal static unsafe CStringHandle* aod(BlockMap* h, CStringHandle* key)
+    internal static unsafe CStringHandle* GetOrAddBlockMapValue(BlockMap* h, CStringHandle* key)
     {
         int* entry = FindOrAddEntry((int*)h, HashString(key), (int*)key, true, 16U,
             (delegate*<int*, uint, uint, int*>)(delegate*<BlockMap.CPlex**, uint, uint, BlockMap.CPlex*>)&AllocBlockPlex, out bool added);
@@ -113,7 +113,7 @@ internal partial class Module1
         return (CStringHandle*)(entry + 3);
     }
 
-    internal static unsafe CStringHandle* aog(IntBlockMap* h, int key)
+    internal static unsafe CStringHandle* GetOrAddIntBlockMapValue(IntBlockMap* h, int key)
     {
         int* entry = FindOrAddEntry((int*)h, HashIntKey(key), &key, false, 16U,
             (delegate*<int*, uint, uint, int*>)(delegate*<IntBlockMap.CPlex**, uint, uint, IntBlockMap.CPlex*>)&AllocIntPlex, out bool added);
@@ -124,7 +124,7 @@ internal partial class Module1
         return (CStringHandle*)(entry + 3);
     }
 
-    internal static unsafe Plugin.ManifestDataCommands* aoi(CommandMap* h, CStringHandle* key)
+    internal static unsafe Plugin.ManifestDataCommands* GetOrAddCommandMapValue(CommandMap* h, CStringHandle* key)
     {
         // A 48-byte value inline makes a 60-byte entry.
         int* entry = FindOrAddEntry((int*)h, HashString(key), (int*)key, true, 60U,
@@ -157,7 +157,7 @@ internal partial class Module1
         InitManifestArray((ManifestArray*)(value + 36));
     }
 
-    internal static unsafe Plugin.RootObject* aol(RootObjectMap* h, CStringHandle* key)
+    internal static unsafe Plugin.RootObject* GetOrAddRootObjectMapValue(RootObjectMap* h, CStringHandle* key)
     {
         int* entry = FindOrAddEntry((int*)h, HashString(key), (int*)key, true, 16U,
             (delegate*<int*, uint, uint, int*>)(delegate*<RootObjectMap.CPlex**, uint, uint, RootObjectMap.CPlex*>)&AllocRootObjectPlex, out bool added);
@@ -168,7 +168,7 @@ internal partial class Module1
         return (Plugin.RootObject*)(entry + 3);
     }
 
-    internal static unsafe CStringHandle** aor(StringMap* h, CStringHandle* key)
+    internal static unsafe CStringHandle** GetOrAddStringMapValue(StringMap* h, CStringHandle* key)
     {
         int* entry = FindOrAddEntry((int*)h, HashString(key), (int*)key, true, 16U,
             (delegate*<int*, uint, uint, int*>)(delegate*<StringMap.CPlex**, uint, uint, StringMap.CPlex*>)&AllocStringPlex, out bool added);
@@ -179,7 +179,7 @@ internal partial class Module1
         return (CStringHandle**)(entry + 3);
     }
 
-    internal static unsafe void** aot(PointerMap* h, uint key)
+    internal static unsafe void** GetOrAddPointerMapValue(PointerMap* h, uint key)
     {
         int* entry = FindOrAddEntry((int*)h, HashKeyShifted(key), (int*)&key, false, 16U,
             (delegate*<int*, uint, uint, int*>)(delegate*<PointerMap.CPlex**, uint, uint, PointerMap.CPlex*>)&AllocPointerPlex, out bool added);
@@ -214,7 +214,7 @@ internal partial class Module1
         return (entry == null) ? null : (CStringHandle**)(entry + 3);
     }
 
-    internal static unsafe void aon(RootObjectMap* h, RootObjectMap.CAssoc* pAssoc)
+    internal static unsafe void FreeRootObjectAssoc(RootObjectMap* h, RootObjectMap.CAssoc* pAssoc)
     {
         // Same as FreePointerAssoc, after destructing the key and the value.
         ReleaseString((StringBuffer*)((int*)pAssoc + 2));
@@ -224,11 +224,11 @@ internal partial class Module1
         *((int*)h + 2) = *((int*)h + 2) + -1;
         if (*((int*)h + 2) == 0)
         {
-            aom(h);
+            RemoveAllRootObjectMapEntries(h);
         }
     }
 
-    internal static unsafe void alv(BlockMap* h)
+    internal static unsafe void RemoveAllBlockMapEntries(BlockMap* h)
     {
         for (int* entry = NextEntry((int*)h, null); entry != null; entry = NextEntry((int*)h, entry))
         {
@@ -238,7 +238,7 @@ internal partial class Module1
         FreeBlockPlexChain((BlockMap.CPlex*)ClearEntries((int*)h));
     }
 
-    internal static unsafe void alz(IntBlockMap* h)
+    internal static unsafe void RemoveAllIntBlockMapEntries(IntBlockMap* h)
     {
         for (int* entry = NextEntry((int*)h, null); entry != null; entry = NextEntry((int*)h, entry))
         {
@@ -247,7 +247,7 @@ internal partial class Module1
         FreeIntBlockPlexChain((IntBlockMap.CPlex*)ClearEntries((int*)h));
     }
 
-    internal static unsafe void amg(CommandMap* h)
+    internal static unsafe void RemoveAllCommandMapEntries(CommandMap* h)
     {
         for (int* entry = NextEntry((int*)h, null); entry != null; entry = NextEntry((int*)h, entry))
         {
@@ -257,7 +257,7 @@ internal partial class Module1
         FreeCommandPlexChain((CommandMap.CPlex*)ClearEntries((int*)h));
     }
 
-    internal static unsafe void aom(RootObjectMap* h)
+    internal static unsafe void RemoveAllRootObjectMapEntries(RootObjectMap* h)
     {
         for (int* entry = NextEntry((int*)h, null); entry != null; entry = NextEntry((int*)h, entry))
         {
@@ -267,7 +267,7 @@ internal partial class Module1
         FreeRootObjectPlexChain((RootObjectMap.CPlex*)ClearEntries((int*)h));
     }
 
-    internal static unsafe void aos(StringMap* h)
+    internal static unsafe void RemoveAllStringMapEntries(StringMap* h)
     {
         // The values are pointers the map does not own.
         for (int* entry = NextEntry((int*)h, null); entry != null; entry = NextEntry((int*)h, entry))
@@ -277,13 +277,13 @@ internal partial class Module1
         FreeStringPlexChain((StringMap.CPlex*)ClearEntries((int*)h));
     }
 
-    internal static unsafe void aou(PointerMap* h)
+    internal static unsafe void RemoveAllPointerMapEntries(PointerMap* h)
     {
         // Keys and values are plain ints: nothing to destruct.
         FreePointerPlexChain((PointerMap.CPlex*)ClearEntries((int*)h));
     }
 
-    internal static unsafe void aoc(ListBase* h)
+    internal static unsafe void RemoveAllListEntries(ListBase* h)
     {
         // Frees the entry nodes only, not what their values point to.
         int entry = *(int*)h;
@@ -296,7 +296,7 @@ internal partial class Module1
         InitList(h);
     }
 
-    internal static unsafe void alo(HandleCache* h)
+    internal static unsafe void RemoveAllHandleCacheEntries(HandleCache* h)
     {
         for (int index = 0; index < *((int*)h + 1); index++)
         {
@@ -310,7 +310,7 @@ internal partial class Module1
         InitHandleCache(h);
     }
 
-    internal static unsafe void adt(Plugin.ManifestDataParameters* h, Plugin.ManifestDataParameters* p)
+    internal static unsafe void CopyManifestParameters(Plugin.ManifestDataParameters* h, Plugin.ManifestDataParameters* p)
     {
         // The name and the Optional default are shared; the flag bytes and the rest are copied.
         AssignStringData((StringBuffer*)h, (StringBuffer*)p);
@@ -318,13 +318,13 @@ internal partial class Module1
         memcpy_s((byte*)h + 8, 16U, (byte*)p + 8, 16U);
     }
 
-    internal static unsafe void aea(Plugin.ManifestDataParameters* h)
+    internal static unsafe void DestructManifestParameters(Plugin.ManifestDataParameters* h)
     {
         ReleaseString((StringBuffer*)h);
         ReleaseString((StringBuffer*)((byte*)h + 4));
     }
 
-    internal static unsafe void adz(Plugin.ManifestDataCommands* h)
+    internal static unsafe void DestructManifestCommands(Plugin.ManifestDataCommands* h)
     {
         for (int offset = 0; offset < 28; offset += 4)
         {

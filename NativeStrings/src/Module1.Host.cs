@@ -134,12 +134,12 @@ internal partial class Module1
                 parameter[9] = (byte)(moniker != null && moniker.IsMoniker ? 1 : 0);
                 parameter[10] = (byte)(typeof(NetPlugin.IOutParameter).IsAssignableFrom(info.ParameterType) ? 1 : 0);
                 AddManifestEntry((ManifestArray*)(command + 36), (Plugin.ManifestDataParameters*)parameter);
-                aea((Plugin.ManifestDataParameters*)parameter);
+                DestructManifestParameters((Plugin.ManifestDataParameters*)parameter);
             }
             SetString(&key, method.Name);
             LowerString(&key);
             SetCommandMapValue((CommandMap*)plugin, &key, (Plugin.ManifestDataCommands*)command);
-            adz((Plugin.ManifestDataCommands*)command);
+            DestructManifestCommands((Plugin.ManifestDataCommands*)command);
         }
 
         SetString(&text, "");
@@ -167,7 +167,7 @@ internal partial class Module1
     /// what it does not take to the CDataList pDataList, each 0 for the attached projector's. Returns
     /// the call's condition code, 0 for a call that runs on its own thread.
     /// </summary>
-    internal static unsafe int afh(char* bsFSCommand, int hWndReply, int pDataList)
+    internal static unsafe int DispatchCommand(char* bsFSCommand, int hWndReply, int pDataList)
     {
         NCIParameters* call = (NCIParameters*)calloc(1U, 68U);
         SetConditionCodePointer(call, (int*)((byte*)call + 36));
@@ -380,7 +380,7 @@ internal partial class Module1
     /// Delivers sData to hWnd with WM_COPYDATA, after what the list still holds for that window, when
     /// the window's class name is the projector's GUID; what is not taken stays in the list.
     /// </summary>
-    internal static unsafe void acs(char* szGUID, HWND__* hWnd, CStringHandle* sData, CProxy.CDataList* pDataList)
+    internal static unsafe void DeliverData(char* szGUID, HWND__* hWnd, CStringHandle* sData, CProxy.CDataList* pDataList)
     {
         char* className = stackalloc char[128];
         bool open = GetClassName(hWnd, className, 128) != 0 && CompareWideStrings(className, szGUID) == 0;
@@ -447,12 +447,12 @@ internal partial class Module1
         return SendMessage(hWnd, 0x004A, 0U, (int)copyData) != 0;
     }
 
-    internal static unsafe void acy(CProxy.CData* h)
+    internal static unsafe void DestructProxyData(CProxy.CData* h)
     {
         ReleaseString((StringBuffer*)GetProxyDataString(h));
     }
 
-    internal static unsafe void act(CProxy* h)
+    internal static unsafe void DestructProxy(CProxy* h)
     {
         ListBase* list = (ListBase*)((byte*)h + 8);
         for (int entry = *(int*)list; entry != 0; entry = *((int*)entry + 1))
@@ -463,13 +463,13 @@ internal partial class Module1
         ReleaseString((StringBuffer*)h);
     }
 
-    internal static unsafe void afa(NCIThread* h)
+    internal static unsafe void DestructNciThread(NCIThread* h)
     {
         DestroyNciParameters(*(NCIParameters**)h, 1U);
         FreeObjectHandle((ObjectHandle*)((byte*)h + 4));
     }
 
-    internal static unsafe void afc(NCIParameters* h)
+    internal static unsafe void DestructNciParameters(NCIParameters* h)
     {
         FreeMethodHandle((MethodInfoHandle*)((byte*)h + 4));
         FreeObjectHandle((ObjectHandle*)((byte*)h + 8));

@@ -6,29 +6,29 @@ using System.Runtime.InteropServices;
 internal partial class Module1
 {
     [FixedAddressValueType]
-    internal static bool jy;
+    internal static bool InitializedPerProcess;
 
     [FixedAddressValueType]
-    internal static bool jz;
+    internal static bool UnloadCallbackRegistered;
 
     [FixedAddressValueType]
-    internal static bool ka;
+    internal static bool InitializedNative;
 
     [FixedAddressValueType]
-    internal static int kb;
+    internal static int LiveStartCount;
 
     [FixedAddressValueType]
-    internal static bool kj;
+    internal static bool InitializedNativeByModule;
 
     [FixedAddressValueType]
-    internal static uint kp;
+    internal static uint __exit_list_size;
 
     // Mono 6.8 (32-bit) aborts on any pointer-to-function-pointer type: the lists are void**.
     [FixedAddressValueType]
-    internal static unsafe void** kq;
+    internal static unsafe void** __onexitbegin_m;
 
     [FixedAddressValueType]
-    internal static unsafe void** kr;
+    internal static unsafe void** __onexitend_m;
 
     [FixedAddressValueType]
     internal static uint __native_dllmain_reason = uint.MaxValue;
@@ -40,18 +40,18 @@ internal partial class Module1
     internal static __enative_startup_state __native_startup_state;
 
     // The module has both parts: per-process (its exit list) and native (its start-up state).
-    internal static bool xj() => true;
+    internal static bool HasPerProcessPart() => true;
 
-    internal static bool xk() => true;
+    internal static bool HasNativePart() => true;
 
     // Outside the default domain: the default domain's part of the start.
-    internal static void xn()
+    internal static void InitializeDefaultDomain()
     {
         StartNativeState();
         StartModuleExitList();
     }
 
-    internal static unsafe void yb(b.LanguageSupport* h)
+    internal static unsafe void InitializeLanguageSupport(b.LanguageSupport* h)
     {
         if (AppDomain.CurrentDomain.IsDefaultAppDomain())
         {
@@ -64,7 +64,7 @@ internal partial class Module1
         {
             FailAppDomainInit(h);
         }
-        // The domain's exit list, set up again after each exit event (yt resets UnloadProgress).
+        // The domain's exit list, set up again after each exit event (ResetAppDomainStartup resets UnloadProgress).
         SetGCHandleTarget((HandleSlot*)h, "The C++ module failed to load during appdomain initialization.\n");
         if (UnloadProgress == b.Progress.State.Uninitialized)
         {
@@ -77,7 +77,7 @@ internal partial class Module1
         {
             RegisterUnloadEvents(h);
             ExitHandlersRegistered = 1;
-            jz = true;
+            UnloadCallbackRegistered = true;
         }
     }
 
@@ -89,13 +89,13 @@ internal partial class Module1
         {
             throw new InvalidOperationException("R6031 - Attempt to initialize the CRT more than once.");
         }
-        ka = true;
+        InitializedNative = true;
         if (__native_startup_state == __enative_startup_state.__uninitialized)
         {
             // No native initialisers run between: the module has none.
             __native_startup_state = __enative_startup_state.__initializing;
             __native_startup_state = __enative_startup_state.__initialized;
-            kj = true;
+            InitializedNativeByModule = true;
         }
         StartupProgress = b.Progress.State.Completed;
     }
@@ -104,17 +104,17 @@ internal partial class Module1
     private static void StartModuleExitList()
     {
         ShutdownProgress = b.Progress.State.Started;
-        if (!jy)
+        if (!InitializedPerProcess)
         {
             _initatexit_m();
             RegisterAtexitCleanup();
-            jy = true;
+            InitializedPerProcess = true;
         }
         ShutdownProgress = b.Progress.State.Completed;
     }
 
     // The last live start: the module's list and native state, once unload handlers were registered.
-    internal static unsafe void ye()
+    internal static unsafe void CleanupLastStart()
     {
         if (IsCallbackRegistered())
         {
@@ -123,7 +123,7 @@ internal partial class Module1
     }
 
     // The exit lists' lock: an object held by the GC handle in ExitListState.
-    internal static unsafe void yo()
+    internal static unsafe void CreateExitListLock()
     {
         fixed (b.ExitList* slot = &ExitListState)
         {
@@ -131,7 +131,7 @@ internal partial class Module1
         }
     }
 
-    internal static bool yp() => ExitListLock() != null;
+    internal static bool HasExitListLock() => ExitListLock() != null;
 
     private static unsafe object ExitListLock()
     {
@@ -143,7 +143,7 @@ internal partial class Module1
     }
 
     // The domain's cleanup: its start-up state as before a first start, so a later start works.
-    internal static void yt()
+    internal static void ResetAppDomainStartup()
     {
         ResetExitHandlersRegistered();
         ResetAppExitEntered();
@@ -153,7 +153,7 @@ internal partial class Module1
     }
 
     // The module's cleanup: frees the lock; the next _initatexit_m sets up a new one.
-    internal static unsafe void abp()
+    internal static unsafe void FreeExitListLock()
     {
         fixed (b.ExitList* slot = &ExitListState)
         {
@@ -162,7 +162,7 @@ internal partial class Module1
     }
 
     // The slot's handle gets the value; a slot holding 0 gets a new handle.
-    internal static unsafe void zb(b.ExitList* h, object value)
+    internal static unsafe void StoreExitListValue(b.ExitList* h, object value)
     {
         if (*(int*)h == 0)
         {
@@ -173,7 +173,7 @@ internal partial class Module1
         handle.Target = value;
     }
 
-    internal static unsafe int _atexit_m(delegate*<void> func) => AppendExitList(ref kq, ref kr, ref kp, func);
+    internal static unsafe int _atexit_m(delegate*<void> func) => AppendExitList(ref __onexitbegin_m, ref __onexitend_m, ref __exit_list_size, func);
 
     internal static unsafe int _atexit_m_appdomain(delegate*<void> func) =>
         AppendExitList(ref __onexitbegin_app_domain, ref __onexitend_app_domain, ref __exit_list_size_app_domain, func);
@@ -181,7 +181,7 @@ internal partial class Module1
     internal static unsafe void _app_exit_callback() =>
         RunExitList(ref __onexitbegin_app_domain, ref __onexitend_app_domain, ref __exit_list_size_app_domain);
 
-    internal static unsafe void _exit_callback() => RunExitList(ref kq, ref kr, ref kp);
+    internal static unsafe void _exit_callback() => RunExitList(ref __onexitbegin_m, ref __onexitend_m, ref __exit_list_size);
 
     // Appends func, encoded; a full block doubles. -1 when the list is not set up.
     private static unsafe int AppendExitList(ref void** begin, ref void** end, ref uint size, delegate*<void> func)

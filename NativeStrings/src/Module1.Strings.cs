@@ -63,7 +63,7 @@ internal partial class Module1
         return pData;
     }
 
-    internal static unsafe void ajl(StringBuffer* h, StringBuffer* strSrc)
+    internal static unsafe void AssignFromString(StringBuffer* h, StringBuffer* strSrc)
     {
         CStringData* data = GetStringDataHeader(h);
         CStringData* source = GetStringDataHeader(strSrc);
@@ -72,7 +72,7 @@ internal partial class Module1
             // A locked destination, or a source of another manager, takes a copy of the characters.
             if (IsStringLocked(data) || *(int*)source != *(int*)data)
             {
-                akv(h, *(char**)strSrc, *((int*)source + 1));
+                SetChars(h, *(char**)strSrc, *((int*)source + 1));
             }
             else
             {
@@ -83,7 +83,7 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe void akv(StringBuffer* h, char* pszSrc, int nLength)
+    internal static unsafe void SetChars(StringBuffer* h, char* pszSrc, int nLength)
     {
         // pszSrc may point into this buffer, which GetBufferSetLength may move or fork, so it is
         // kept as an offset and the characters are moved within the new buffer.
@@ -99,12 +99,12 @@ internal partial class Module1
         {
             CopyChars(buffer, allocLength, pszSrc, nLength);
         }
-        aku(h, nLength);
+        SetStringLength(h, nLength);
     }
 
-    internal static unsafe void age(StringBuffer* h, char* pszSrc, int nLength)
+    internal static unsafe void AppendChars(StringBuffer* h, char* pszSrc, int nLength)
     {
-        // Same offset rule as akv for characters taken from this buffer.
+        // Same offset rule as SetChars for characters taken from this buffer.
         uint offset = (uint)(pszSrc - *(char**)h);
         int oldLength = *((int*)GetStringDataHeader(h) + 1);
         char* buffer = GetBufferSetLength(h, oldLength + nLength);
@@ -113,15 +113,15 @@ internal partial class Module1
             pszSrc = buffer + offset;
         }
         CopyChars(buffer + oldLength, (uint)nLength, pszSrc, nLength);
-        aku(h, oldLength + nLength);
+        SetStringLength(h, oldLength + nLength);
     }
 
-    internal static unsafe void aks(StringBuffer* h, char ch)
+    internal static unsafe void AppendWideChar(StringBuffer* h, char ch)
     {
-        age(h, &ch, 1);
+        AppendChars(h, &ch, 1);
     }
 
-    internal static unsafe CStringHandle* ajh(CStringHandle* h)
+    internal static unsafe CStringHandle* TrimLeadingWhitespace(CStringHandle* h)
     {
         char* start = *(char**)h;
         while (IsWhitespaceChar(*start) != 0)
@@ -131,12 +131,12 @@ internal partial class Module1
         if (start != *(char**)h)
         {
             int length = *((int*)GetStringDataHeader((StringBuffer*)h) + 1);
-            akv((StringBuffer*)h, start, length - (int)(start - *(char**)h));
+            SetChars((StringBuffer*)h, start, length - (int)(start - *(char**)h));
         }
         return h;
     }
 
-    internal static unsafe void ajs(StringBuffer* h, int nLength)
+    internal static unsafe void ForkStringData(StringBuffer* h, int nLength)
     {
         // The new buffer keeps the manager and as many characters as fit.
         CStringData* data = GetStringDataHeader(h);
@@ -146,7 +146,7 @@ internal partial class Module1
         AttachStringData(h, data);
     }
 
-    internal static unsafe void aku(StringBuffer* h, int nLength)
+    internal static unsafe void SetStringLength(StringBuffer* h, int nLength)
     {
         // A shared buffer is forked before the length and terminator are written.
         char* buffer = GetBufferSetLength(h, nLength);
@@ -154,19 +154,19 @@ internal partial class Module1
         buffer[nLength] = '\0';
     }
 
-    internal static unsafe void alh(StringBuffer* h, int nLength)
+    internal static unsafe void ReallocStringData(StringBuffer* h, int nLength)
     {
         CStringData* data = (CStringData*)_recalloc(GetStringDataHeader(h), 1U, (uint)(16 + (nLength + 1) * 2));
         *((int*)data + 2) = nLength;
         AttachStringData(h, data);
     }
 
-    internal static unsafe void ajj(StringBuffer* h, char* pch, int nLength, IAtlStringMgr* pStringMgr)
+    internal static unsafe void SetCharsWithManager(StringBuffer* h, char* pch, int nLength, IAtlStringMgr* pStringMgr)
     {
         AttachStringData(h, AllocStringData(pStringMgr, nLength, pch, nLength));
     }
 
-    internal static unsafe int akr(CStringHandle* h, HINSTANCE__* hInstance, uint nID)
+    internal static unsafe int LoadStringFromInstance(CStringHandle* h, HINSTANCE__* hInstance, uint nID)
     {
         // The image is a 16-bit length followed by the characters.
         ATLSTRINGRESOURCEIMAGE* image = LoadStringResourceImage(hInstance, nID);
@@ -174,11 +174,11 @@ internal partial class Module1
         {
             return 0;
         }
-        akv((StringBuffer*)h, (char*)((byte*)image + 2), *(ushort*)image);
+        SetChars((StringBuffer*)h, (char*)((byte*)image + 2), *(ushort*)image);
         return 1;
     }
 
-    internal static unsafe HINSTANCE__* zs(uint nID, ushort wLanguage)
+    internal static unsafe HINSTANCE__* FindStringResourceInstance(uint nID, ushort wLanguage)
     {
         // Walks this module's instances until one holds the string; language 0 asks for any.
         HINSTANCE__* instance;
@@ -192,7 +192,7 @@ internal partial class Module1
         return null;
     }
 
-    internal static unsafe ATLSTRINGRESOURCEIMAGE* zq(HINSTANCE__* hInstance, HRSRC__* hResource, uint id)
+    internal static unsafe ATLSTRINGRESOURCEIMAGE* GetStringResourceImage(HINSTANCE__* hInstance, HRSRC__* hResource, uint id)
     {
         void* global = LoadResource(hInstance, hResource);
         if (global == null)

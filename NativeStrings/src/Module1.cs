@@ -315,12 +315,12 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsStartupCleanup()
     {
-        return xj() && !jy ||
-               xk() && !ka && __native_startup_state == __enative_startup_state.__uninitialized;
+        return HasPerProcessPart() && !InitializedPerProcess ||
+               HasNativePart() && !InitializedNative && __native_startup_state == __enative_startup_state.__uninitialized;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool IsCallbackRegistered() => jz;
+    internal static bool IsCallbackRegistered() => UnloadCallbackRegistered;
 
     internal static void ResetExitHandlersRegistered() => ExitHandlersRegistered = 0;
 
@@ -339,7 +339,7 @@ internal partial class Module1
     internal static unsafe void FailAppDomainInit(b.LanguageSupport* h)
     {
         SetGCHandleTarget((HandleSlot*)h, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        xn();
+        InitializeDefaultDomain();
     }
 
     [DebuggerStepThrough]
@@ -354,16 +354,16 @@ internal partial class Module1
     internal static unsafe int OnAppDomainUnloadCleanup(void* cookie)
     {
         _exit_callback();
-        jy = false;
-        if (kj)
+        InitializedPerProcess = false;
+        if (InitializedNativeByModule)
         {
-            // _cexit runs only if kj was set. The native startup state then returns to
+            // _cexit runs only if InitializedNativeByModule was set. The native startup state then returns to
             // uninitialized, so a later start sees it as not initialized.
             _cexit();
             __native_startup_state = __enative_startup_state.__uninitialized;
-            kj = false;
+            InitializedNativeByModule = false;
         }
-        ka = false;
+        InitializedNative = false;
         return 0;
     }
 
@@ -375,13 +375,13 @@ internal partial class Module1
         // once. Nothing runs unless exit handlers were registered.
         if (ExitHandlersRegistered != 0 && Interlocked.Exchange(ref AppExitEntered, 1) == 0)
         {
-            // kb counts live starts across StartNativeModule calls. Only the caller that brings it
-            // to zero goes on to ye().
-            bool lastReference = Interlocked.Decrement(ref kb) == 0;
+            // LiveStartCount counts live starts across StartNativeModule calls. Only the caller that brings it
+            // to zero goes on to CleanupLastStart().
+            bool lastReference = Interlocked.Decrement(ref LiveStartCount) == 0;
             _app_exit_callback();
             if (lastReference)
             {
-                ye();
+                CleanupLastStart();
             }
         }
     }
@@ -392,11 +392,11 @@ internal partial class Module1
     {
         try
         {
-            bool lastReference = Interlocked.Decrement(ref kb) == 0;
+            bool lastReference = Interlocked.Decrement(ref LiveStartCount) == 0;
             RunAppExitCallback();
             if (lastReference)
             {
-                ye();
+                CleanupLastStart();
             }
         }
         catch (Exception ex)
@@ -413,7 +413,7 @@ internal partial class Module1
     {
         bool initModuleTargetName = false;
         // The increment sits in the finally block of an empty try inside a constrained region, so
-        // a thread abort cannot land between raising kb and setting initModuleTargetName. The
+        // a thread abort cannot land between raising LiveStartCount and setting initModuleTargetName. The
         // catch then undoes the count only if it was really taken.
         RuntimeHelpers.PrepareConstrainedRegions();
         try
@@ -428,10 +428,10 @@ internal partial class Module1
             }
             finally
             {
-                Interlocked.Increment(ref kb);
+                Interlocked.Increment(ref LiveStartCount);
                 initModuleTargetName = true;
             }
-            yb(h);
+            InitializeLanguageSupport(h);
         }
         catch (Exception ex)
         {
@@ -486,19 +486,19 @@ internal partial class Module1
 
     internal static unsafe void RegisterAppDomainAtexit()
     {
-        _atexit_m_appdomain((delegate*<void>)(&yt));
+        _atexit_m_appdomain((delegate*<void>)(&ResetAppDomainStartup));
     }
 
     [DebuggerStepThrough]
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool EnsureAtexitInitialized()
     {
-        // yo runs only if yp reports false, and the result is checked again afterwards.
-        if (!yp())
+        // CreateExitListLock runs only if HasExitListLock reports false, and the result is checked again afterwards.
+        if (!HasExitListLock())
         {
-            yo();
+            CreateExitListLock();
         }
-        return yp();
+        return HasExitListLock();
     }
 
     [DebuggerStepThrough]
@@ -511,9 +511,9 @@ internal partial class Module1
             // 128 bytes hold 32 four-byte entries. Begin and end are equal, which means the list
             // is empty, and both are stored encoded.
             IntPtr block = Marshal.AllocHGlobal(128);
-            kq = (void**)_encode_pointer(block.ToPointer());
-            kr = kq;
-            kp = 32U;
+            __onexitbegin_m = (void**)_encode_pointer(block.ToPointer());
+            __onexitend_m = __onexitbegin_m;
+            __exit_list_size = 32U;
             result = 1;
         }
         return result;
@@ -539,7 +539,7 @@ internal partial class Module1
     internal static unsafe void SetExitListValue(b.ExitList* h, object value)
     {
         *(int*)h = 0;
-        zb(h, value);
+        StoreExitListValue(h, value);
     }
 
     [DebuggerStepThrough]
@@ -731,7 +731,7 @@ internal partial class Module1
         {
             return null;
         }
-        return zq(hInstance, resource, id);
+        return GetStringResourceImage(hInstance, resource, id);
     }
 
     internal static unsafe NativeStrings.ATLSTRINGRESOURCEIMAGE* LoadStringResourceImageLang(HINSTANCE__* hInstance, uint id, ushort wLanguage)
@@ -741,7 +741,7 @@ internal partial class Module1
         {
             return null;
         }
-        return zq(hInstance, resource, id);
+        return GetStringResourceImage(hInstance, resource, id);
     }
 
     [SpecialName]
@@ -839,7 +839,7 @@ internal partial class Module1
 
     internal static unsafe void RegisterAtexitCleanup()
     {
-        _atexit_m((delegate*<void>)(&abp));
+        _atexit_m((delegate*<void>)(&FreeExitListLock));
     }
 
     [SpecialName]
@@ -1041,7 +1041,7 @@ internal partial class Module1
 
     internal static unsafe void* DestroyProxyData(CProxy.CData* h, uint p)
     {
-        acy(h);
+        DestructProxyData(h);
         // Bit 0 of p asks for the memory to be released after destruction. Without it the object
         // is only destroyed in place.
         if ((p & 1) != 0)
@@ -1053,7 +1053,7 @@ internal partial class Module1
 
     internal static unsafe void* DestroyProxyBase(CProxy* h, uint p)
     {
-        act(h);
+        DestructProxy(h);
         if ((p & 1) != 0)
         {
             delete(h);
@@ -1063,7 +1063,7 @@ internal partial class Module1
 
     internal static unsafe void SendData(char* szGUID, HWND__* hWnd, NativeStrings.CStringHandle* sData, CProxy.CDataList* pDataList)
     {
-        acs(szGUID, hWnd, sData, pDataList);
+        DeliverData(szGUID, hWnd, sData, pDataList);
     }
 
     internal static unsafe char* ToBstr(string m_String)
@@ -1237,7 +1237,7 @@ internal partial class Module1
 
     internal static unsafe void* DestroyNciThread(NCIThread* h, uint p)
     {
-        afa(h);
+        DestructNciThread(h);
         if ((p & 1) != 0)
         {
             delete(h);
@@ -1247,7 +1247,7 @@ internal partial class Module1
 
     internal static unsafe void* DestroyNciParameters(NCIParameters* h, uint p)
     {
-        afc(h);
+        DestructNciParameters(h);
         if ((p & 1) != 0)
         {
             delete(h);
@@ -1271,7 +1271,7 @@ internal partial class Module1
     internal static unsafe int SafeDispatch(char* bsFSCommand)
     {
         // Both extra arguments are passed as 0.
-        return afh(bsFSCommand, 0, 0);
+        return DispatchCommand(bsFSCommand, 0, 0);
     }
 
     [SpecialName]
@@ -1286,40 +1286,40 @@ internal partial class Module1
 
     internal static unsafe NativeStrings.CStringHandle* AssignStringCopy(NativeStrings.CStringHandle* h, NativeStrings.CStringHandle* strSrc)
     {
-        ajl((NativeStrings.StringBuffer*)h, (NativeStrings.StringBuffer*)strSrc);
+        AssignFromString((NativeStrings.StringBuffer*)h, (NativeStrings.StringBuffer*)strSrc);
         return h;
     }
 
     internal static unsafe NativeStrings.CStringHandle* AssignWideString(NativeStrings.CStringHandle* h, char* pszSrc)
     {
         int nLength = (pszSrc != null) ? GetWideStringLength(pszSrc) : 0;
-        akv((NativeStrings.StringBuffer*)h, pszSrc, nLength);
+        SetChars((NativeStrings.StringBuffer*)h, pszSrc, nLength);
         return h;
     }
 
     internal static unsafe NativeStrings.CStringHandle* AppendWideString(NativeStrings.CStringHandle* h, char* pszSrc)
     {
         int nLength = (pszSrc != null) ? GetWideStringLength(pszSrc) : 0;
-        age((NativeStrings.StringBuffer*)h, pszSrc, nLength);
+        AppendChars((NativeStrings.StringBuffer*)h, pszSrc, nLength);
         return h;
     }
 
     internal static unsafe NativeStrings.CStringHandle* AppendChar(NativeStrings.CStringHandle* h, sbyte ch)
     {
-        aks((NativeStrings.StringBuffer*)h, (char)ch);
+        AppendWideChar((NativeStrings.StringBuffer*)h, (char)ch);
         return h;
     }
 
     internal static unsafe NativeStrings.CStringHandle* AppendCharWide(NativeStrings.CStringHandle* h, [MarshalAs(UnmanagedType.U2)] char ch)
     {
-        aks((NativeStrings.StringBuffer*)h, ch);
+        AppendWideChar((NativeStrings.StringBuffer*)h, ch);
         return h;
     }
 
     internal static unsafe NativeStrings.CStringHandle* TrimWhitespace(NativeStrings.CStringHandle* h)
     {
-        // The trailing end is trimmed first, then ajh runs on the result.
-        return ajh(TrimTrailingWhitespace(h));
+        // The trailing end is trimmed first, then TrimLeadingWhitespace runs on the result.
+        return TrimLeadingWhitespace(TrimTrailingWhitespace(h));
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -1373,7 +1373,7 @@ internal partial class Module1
     internal static unsafe void SetWideString(NativeStrings.StringBuffer* h, char* pszSrc)
     {
         int nLength = (pszSrc != null) ? GetWideStringLength(pszSrc) : 0;
-        age(h, pszSrc, nLength);
+        AppendChars(h, pszSrc, nLength);
     }
 
     internal static unsafe char* EnsureUniqueString(NativeStrings.StringBuffer* h)
@@ -1384,7 +1384,7 @@ internal partial class Module1
         NativeStrings.CStringData* data = (NativeStrings.CStringData*)(*(int*)h - 16);
         if (*((int*)data + 3) > 1)
         {
-            ajs(h, *((int*)data + 1));
+            ForkStringData(h, *((int*)data + 1));
         }
         return *(char**)h;
     }
@@ -1702,7 +1702,7 @@ internal partial class Module1
 
     internal static unsafe NativeStrings.CStringHandle* AssignCharsWithManager(NativeStrings.CStringHandle* h, char* pch, int nLength, NativeStrings.IAtlStringMgr* pStringMgr)
     {
-        ajj((NativeStrings.StringBuffer*)h, pch, nLength, pStringMgr);
+        SetCharsWithManager((NativeStrings.StringBuffer*)h, pch, nLength, pStringMgr);
         return h;
     }
 
@@ -1745,7 +1745,7 @@ internal partial class Module1
 
             if (trailing != null)
             {
-                aku((NativeStrings.StringBuffer*)h, (int)(trailing - *(char**)h));
+                SetStringLength((NativeStrings.StringBuffer*)h, (int)(trailing - *(char**)h));
             }
         }
         return h;
@@ -1760,10 +1760,10 @@ internal partial class Module1
         if (pv != null && ((int)pv & -65536) == 0)
         {
             uint id = (ushort)(int)pv;
-            HINSTANCE__* instance = zs(id, 0);
+            HINSTANCE__* instance = FindStringResourceInstance(id, 0);
             if (instance != null)
             {
-                akr(h, instance, id);
+                LoadStringFromInstance(h, instance, id);
             }
             // True means the value was taken as an id, not that a string was found.
             loaded = true;
@@ -1782,26 +1782,26 @@ internal partial class Module1
     internal static unsafe NativeStrings.StringBuffer* AssignWideStringCopy(NativeStrings.StringBuffer* h, char* pszSrc)
     {
         int nLength = (pszSrc != null) ? GetWideStringLength(pszSrc) : 0;
-        akv(h, pszSrc, nLength);
+        SetChars(h, pszSrc, nLength);
         return h;
     }
 
     internal static unsafe NativeStrings.StringBuffer* AppendWideStringCopy(NativeStrings.StringBuffer* h, char* pszSrc)
     {
         int nLength = (pszSrc != null) ? GetWideStringLength(pszSrc) : 0;
-        age(h, pszSrc, nLength);
+        AppendChars(h, pszSrc, nLength);
         return h;
     }
 
     internal static unsafe NativeStrings.StringBuffer* AppendStringChar(NativeStrings.StringBuffer* h, sbyte ch)
     {
-        aks(h, (char)ch);
+        AppendWideChar(h, (char)ch);
         return h;
     }
 
     internal static unsafe NativeStrings.StringBuffer* AppendStringCharWide(NativeStrings.StringBuffer* h, [MarshalAs(UnmanagedType.U2)] char ch)
     {
-        aks(h, ch);
+        AppendWideChar(h, ch);
         return h;
     }
 
@@ -1860,7 +1860,7 @@ internal partial class Module1
                 constructed = true;
                 return;
             }
-            adt((Plugin.ManifestDataParameters*)slot, t);
+            CopyManifestParameters((Plugin.ManifestDataParameters*)slot, t);
             constructed = true;
         }
         finally
@@ -2037,19 +2037,19 @@ internal partial class Module1
 
     internal static unsafe int LoadStringById(NativeStrings.CStringHandle* h, uint nID)
     {
-        HINSTANCE__* instance = zs(nID, 0);
+        HINSTANCE__* instance = FindStringResourceInstance(nID, 0);
         // Returns 0 when no module holds the string.
         if (instance == null)
         {
             return 0;
         }
-        return akr(h, instance, nID);
+        return LoadStringFromInstance(h, instance, nID);
     }
 
     internal static unsafe void AssignWideStringValue(NativeStrings.StringBuffer* h, char* pszSrc)
     {
         int nLength = (pszSrc != null) ? GetWideStringLength(pszSrc) : 0;
-        akv(h, pszSrc, nLength);
+        SetChars(h, pszSrc, nLength);
     }
 
     internal static unsafe void CopyChars(char* pchDest, uint nDestLen, char* pchSrc, int nChars)
@@ -2091,8 +2091,8 @@ internal partial class Module1
 
     internal static unsafe NativeStrings.ManifestArray.Wrapper* CopyManifestWrapper(NativeStrings.ManifestArray.Wrapper* h, Plugin.ManifestDataParameters* _t)
     {
-        adt((Plugin.ManifestDataParameters*)h, _t);
-        // h is treated as raw storage and built from _t by adt.
+        CopyManifestParameters((Plugin.ManifestDataParameters*)h, _t);
+        // h is treated as raw storage and built from _t by CopyManifestParameters.
         return h;
     }
 
@@ -2124,11 +2124,11 @@ internal partial class Module1
         {
             nLength = dataLength;
         }
-        // A shared buffer is never resized in place. ajs is used instead, so other holders keep
+        // A shared buffer is never resized in place. ForkStringData is used instead, so other holders keep
         // their data.
         if (*((int*)data + 3) > 1)
         {
-            ajs(h, nLength);
+            ForkStringData(h, nLength);
         }
         else
         {
@@ -2151,14 +2151,14 @@ internal partial class Module1
                 {
                     newLength = nLength;
                 }
-                alh(h, newLength);
+                ReallocStringData(h, newLength);
             }
         }
     }
 
     internal static unsafe HINSTANCE__* FindStringResource(uint nID)
     {
-        return zs(nID, 0);
+        return FindStringResourceInstance(nID, 0);
     }
 
     [SpecialName]
@@ -2192,7 +2192,7 @@ internal partial class Module1
 
     internal static unsafe void FreeList(ListBase* h)
     {
-        aoc(h);
+        RemoveAllListEntries(h);
     }
 
     internal static unsafe HandleCache* InitHandleCache(HandleCache* h)
@@ -2205,7 +2205,7 @@ internal partial class Module1
 
     internal static unsafe void FreeHandleCache(HandleCache* h)
     {
-        alo(h);
+        RemoveAllHandleCacheEntries(h);
     }
 
     internal static unsafe void ReleaseManifestArray(NativeStrings.ManifestArray* h)
@@ -2230,12 +2230,12 @@ internal partial class Module1
 
     internal static unsafe void SetBlockMapValue(BlockMap* h, NativeStrings.CStringHandle* key, NativeStrings.CStringHandle* newValue)
     {
-        ajl((NativeStrings.StringBuffer*)aod(h, key), (NativeStrings.StringBuffer*)newValue);
+        AssignFromString((NativeStrings.StringBuffer*)GetOrAddBlockMapValue(h, key), (NativeStrings.StringBuffer*)newValue);
     }
 
     internal static unsafe void FreeBlockMap(BlockMap* h)
     {
-        alv(h);
+        RemoveAllBlockMapEntries(h);
     }
 
     internal static unsafe IntBlockMap* InitIntBlockMap(IntBlockMap* h, int nBlockSize)
@@ -2251,7 +2251,7 @@ internal partial class Module1
 
     internal static unsafe void SetIntBlockMapValue(IntBlockMap* h, int key, NativeStrings.CStringHandle* newValue)
     {
-        ajl((NativeStrings.StringBuffer*)aog(h, key), (NativeStrings.StringBuffer*)newValue);
+        AssignFromString((NativeStrings.StringBuffer*)GetOrAddIntBlockMapValue(h, key), (NativeStrings.StringBuffer*)newValue);
     }
 
     internal static unsafe void* GetIntBlockMapSentinel(IntBlockMap* h)
@@ -2268,7 +2268,7 @@ internal partial class Module1
 
     internal static unsafe void FreeIntBlockMap(IntBlockMap* h)
     {
-        alz(h);
+        RemoveAllIntBlockMapEntries(h);
     }
 
     internal static unsafe CommandMap* InitCommandMap(CommandMap* h, int nBlockSize)
@@ -2284,9 +2284,9 @@ internal partial class Module1
 
     internal static unsafe void SetCommandMapValue(CommandMap* h, NativeStrings.CStringHandle* key, Plugin.ManifestDataCommands* newValue)
     {
-        // The entry for the key is located or created by aoi, and the value is copied field by
+        // The entry for the key is located or created by GetOrAddCommandMapValue, and the value is copied field by
         // field.
-        CopyManifestCommands(aoi(h, key), newValue);
+        CopyManifestCommands(GetOrAddCommandMapValue(h, key), newValue);
     }
 
     internal static unsafe void* GetCommandMapSentinel(CommandMap* h)
@@ -2301,7 +2301,7 @@ internal partial class Module1
 
     internal static unsafe void FreeCommandMap(CommandMap* h)
     {
-        amg(h);
+        RemoveAllCommandMapEntries(h);
     }
 
     internal static unsafe RootObjectMap* InitRootObjectMap(RootObjectMap* h, int nBlockSize)
@@ -2322,7 +2322,7 @@ internal partial class Module1
 
     internal static unsafe void SetRootObjectMapValue(RootObjectMap* h, NativeStrings.CStringHandle* key, Plugin.RootObject* newValue)
     {
-        Plugin.RootObject* target = aol(h, key);
+        Plugin.RootObject* target = GetOrAddRootObjectMapValue(h, key);
         GCHandle source = (GCHandle)new IntPtr(*(int*)newValue);
         object value = source.Target;
         GCHandle destination = (GCHandle)new IntPtr(*(int*)target);
@@ -2379,7 +2379,7 @@ internal partial class Module1
                 zk(-2147467259);
             }
             *(int*)link = *(int*)assoc;
-            aon(h, assoc);
+            FreeRootObjectAssoc(h, assoc);
             return 1;
         }
         return 0;
@@ -2397,7 +2397,7 @@ internal partial class Module1
 
     internal static unsafe void FreeRootObjectMap(RootObjectMap* h)
     {
-        aom(h);
+        RemoveAllRootObjectMapEntries(h);
     }
 
     internal static unsafe StringMap* InitStringMap(StringMap* h, int nBlockSize)
@@ -2413,7 +2413,7 @@ internal partial class Module1
 
     internal static unsafe void SetStringMapValue(StringMap* h, NativeStrings.CStringHandle* key, NativeStrings.CStringHandle* newValue)
     {
-        *(int*)aor(h, key) = (int)newValue;
+        *(int*)GetOrAddStringMapValue(h, key) = (int)newValue;
     }
 
     internal static unsafe void* GetStringMapSentinel(StringMap* h)
@@ -2428,7 +2428,7 @@ internal partial class Module1
 
     internal static unsafe void FreeStringMap(StringMap* h)
     {
-        aos(h);
+        RemoveAllStringMapEntries(h);
     }
 
     internal static unsafe PointerMap* InitPointerMap(PointerMap* h, int nBlockSize)
@@ -2449,7 +2449,7 @@ internal partial class Module1
 
     internal static unsafe void SetPointerMapValue(PointerMap* h, uint key, void* newValue)
     {
-        *(int*)aot(h, key) = (int)newValue;
+        *(int*)GetOrAddPointerMapValue(h, key) = (int)newValue;
     }
 
     internal static unsafe int RemovePointerMapKey(PointerMap* h, uint key)
@@ -2480,7 +2480,7 @@ internal partial class Module1
             *((int*)h + 2) = *((int*)h + 2) + -1;
             if (*((int*)h + 2) == 0)
             {
-                aou(h);
+                RemoveAllPointerMapEntries(h);
             }
             return 1;
         }
@@ -2489,7 +2489,7 @@ internal partial class Module1
 
     internal static unsafe void FreePointerMap(PointerMap* h)
     {
-        aou(h);
+        RemoveAllPointerMapEntries(h);
     }
 
     internal static unsafe void ReleaseOutParamArray(NativeStrings.OutParamArray* h)
@@ -2555,13 +2555,13 @@ internal partial class Module1
     /// </summary>
     internal static unsafe Plugin.ManifestDataCommands* CopyManifestCommands(Plugin.ManifestDataCommands* h, Plugin.ManifestDataCommands* p)
     {
-        ajl((NativeStrings.StringBuffer*)h, (NativeStrings.StringBuffer*)p);
-        ajl((NativeStrings.StringBuffer*)((byte*)h + 4), (NativeStrings.StringBuffer*)((byte*)p + 4));
-        ajl((NativeStrings.StringBuffer*)((byte*)h + 8), (NativeStrings.StringBuffer*)((byte*)p + 8));
+        AssignFromString((NativeStrings.StringBuffer*)h, (NativeStrings.StringBuffer*)p);
+        AssignFromString((NativeStrings.StringBuffer*)((byte*)h + 4), (NativeStrings.StringBuffer*)((byte*)p + 4));
+        AssignFromString((NativeStrings.StringBuffer*)((byte*)h + 8), (NativeStrings.StringBuffer*)((byte*)p + 8));
         *((byte*)h + 12) = *((byte*)p + 12);
-        ajl((NativeStrings.StringBuffer*)((byte*)h + 16), (NativeStrings.StringBuffer*)((byte*)p + 16));
-        ajl((NativeStrings.StringBuffer*)((byte*)h + 20), (NativeStrings.StringBuffer*)((byte*)p + 20));
-        ajl((NativeStrings.StringBuffer*)((byte*)h + 24), (NativeStrings.StringBuffer*)((byte*)p + 24));
+        AssignFromString((NativeStrings.StringBuffer*)((byte*)h + 16), (NativeStrings.StringBuffer*)((byte*)p + 16));
+        AssignFromString((NativeStrings.StringBuffer*)((byte*)h + 20), (NativeStrings.StringBuffer*)((byte*)p + 20));
+        AssignFromString((NativeStrings.StringBuffer*)((byte*)h + 24), (NativeStrings.StringBuffer*)((byte*)p + 24));
         *((byte*)h + 28) = *((byte*)p + 28);
         *((byte*)h + 29) = *((byte*)p + 29);
         GCHandle source = (GCHandle)new IntPtr(*(int*)((byte*)p + 32));
@@ -2574,8 +2574,8 @@ internal partial class Module1
 
     internal static unsafe Plugin.ManifestData* CopyManifestData(Plugin.ManifestData* h, Plugin.ManifestData* p)
     {
-        ajl((NativeStrings.StringBuffer*)h, (NativeStrings.StringBuffer*)p);
-        ajl((NativeStrings.StringBuffer*)((byte*)h + 4), (NativeStrings.StringBuffer*)((byte*)p + 4));
+        AssignFromString((NativeStrings.StringBuffer*)h, (NativeStrings.StringBuffer*)p);
+        AssignFromString((NativeStrings.StringBuffer*)((byte*)h + 4), (NativeStrings.StringBuffer*)((byte*)p + 4));
         return h;
     }
 
@@ -2649,7 +2649,7 @@ internal partial class Module1
                 {
                     // Every live element is destroyed before the block is freed. Count and
                     // capacity are reset even when there was no block.
-                    aea((Plugin.ManifestDataParameters*)(offset + *(int*)h));
+                    DestructManifestParameters((Plugin.ManifestDataParameters*)(offset + *(int*)h));
                     index++;
                     offset += 24;
                 } while (index < *((int*)h + 1));
@@ -2745,7 +2745,7 @@ internal partial class Module1
 
     internal static unsafe void* DestroyManifestParams(Plugin.ManifestDataParameters* h, uint p)
     {
-        aea(h);
+        DestructManifestParameters(h);
         if ((p & 1) != 0)
         {
             delete(h);
@@ -2773,7 +2773,7 @@ internal partial class Module1
             // The element is destroyed before the move. The move copies raw bytes, so the moved
             // entries are not constructed again.
             int offset = nIndex * 24;
-            aea((Plugin.ManifestDataParameters*)(offset + *(int*)h));
+            DestructManifestParameters((Plugin.ManifestDataParameters*)(offset + *(int*)h));
             int count = *((int*)h + 1);
             if (nIndex != count - 1)
             {
@@ -2812,7 +2812,7 @@ internal partial class Module1
             do
             {
                 nCount--;
-                adz(pElements);
+                DestructManifestCommands(pElements);
                 // ManifestDataCommands elements are 48 bytes apart.
                 pElements = (Plugin.ManifestDataCommands*)((byte*)pElements + 48);
             } while (0 != nCount);
@@ -2853,7 +2853,7 @@ internal partial class Module1
         *((int*)h + 2) = *((int*)h + 2) + -1;
         if (*((int*)h + 2) == 0)
         {
-            aou(h);
+            RemoveAllPointerMapEntries(h);
         }
     }
 
@@ -2884,7 +2884,7 @@ internal partial class Module1
 
     internal static unsafe void* DestroyManifestCommands(Plugin.ManifestDataCommands* h, uint p)
     {
-        adz(h);
+        DestructManifestCommands(h);
         if ((p & 1) != 0)
         {
             delete(h);

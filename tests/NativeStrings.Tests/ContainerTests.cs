@@ -26,7 +26,7 @@ public unsafe class ContainerTests
 		{
 			SetParameter(p, name);
 			Module1.AddManifestEntry(array, (Plugin.ManifestDataParameters*)p);
-			Module1.aea((Plugin.ManifestDataParameters*)p);
+			Module1.DestructManifestParameters((Plugin.ManifestDataParameters*)p);
 		}
 		return array;
 	}
@@ -118,7 +118,7 @@ public unsafe class ContainerTests
 		Module1.SetBlockMapValue((BlockMap*)map, (CStringHandle*)&k2, (CStringHandle*)&value);
 		Module1.SetBlockMapValue((BlockMap*)map, (CStringHandle*)&k3, (CStringHandle*)&value);
 		Assert.Equal(3, map[2]);
-		Assert.Equal("v2", Text((int*)Module1.aod((BlockMap*)map, (CStringHandle*)&k1)));
+		Assert.Equal("v2", Text((int*)Module1.GetOrAddBlockMapValue((BlockMap*)map, (CStringHandle*)&k1)));
 		Assert.Equal(4, Header(&value)[3]);
 		Module1.FreeBlockMap((BlockMap*)map);
 		Assert.Equal(new[] { 0, 17, 0, 0, 0, 2 }, new[] { map[0], map[1], map[2], map[3], map[4], map[5] });
@@ -157,7 +157,7 @@ public unsafe class ContainerTests
 		Module1.FreeCommandMap((CommandMap*)map);
 		Assert.Equal(0, map[2]);
 		Assert.Equal(1, Header(command)[3]);
-		Module1.adz((Plugin.ManifestDataCommands*)command);
+		Module1.DestructManifestCommands((Plugin.ManifestDataCommands*)command);
 	}
 
 	[Fact]
@@ -220,7 +220,7 @@ public unsafe class ContainerTests
 		Module1.SetPointerMapValue((PointerMap*)map, 0x1000, (void*)2);
 		Module1.SetPointerMapValue((PointerMap*)map, 0x2000, (void*)3);
 		Assert.Equal(2, Module1.GetPointerMapCount((PointerMap*)map));
-		Assert.Equal(2, (int)*Module1.aot((PointerMap*)map, 0x1000));
+		Assert.Equal(2, (int)*Module1.GetOrAddPointerMapValue((PointerMap*)map, 0x1000));
 		Assert.Equal(1, Module1.RemovePointerMapKey((PointerMap*)map, 0x1000));
 		Assert.Equal(0, Module1.RemovePointerMapKey((PointerMap*)map, 0x1000));
 		Assert.Equal(1, Module1.RemovePointerMapKey((PointerMap*)map, 0x2000));

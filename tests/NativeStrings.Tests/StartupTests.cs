@@ -18,7 +18,7 @@ public unsafe class StartupTests
     // Ends the starts other tests left live, so that the test's start is the last live one.
     private static void EndLiveStarts()
     {
-        while (Module1.kb > 0)
+        while (Module1.LiveStartCount > 0)
         {
             Module1.ReleaseRefAndExit(null, null);
         }
