@@ -444,7 +444,7 @@ internal partial class Module1
         copyData[0] = 0;
         copyData[1] = (GetWideStringLength(*(char**)sData) + 1) * 2;
         copyData[2] = *(int*)sData;
-        return SendMessage(hWnd, 0x004A, 0U, (int)copyData) != 0;
+        return SendMessage(hWnd, WM_COPYDATA, 0U, (int)copyData) != 0;
     }
 
     internal static unsafe void DestructProxyData(CProxy.CData* h)

@@ -1,5 +1,3 @@
-#region Run_OutParam
-
 /// <summary>
 /// Named output value filled in by a plug-in call; GetValue returns null until it is set.
 /// </summary>
@@ -38,5 +36,3 @@ internal class OutParam : NetPlugin.IOutParameter
 		return m_strVarName;
 	}
 }
-
-#endregion
