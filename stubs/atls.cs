@@ -2,8 +2,8 @@
 // handle kept at byte 4 of its CAtlBaseModule.
 internal partial class Module1
 {
-    public static unsafe HINSTANCE__* GetHInstanceAt(NativeStrings.CAtlBaseModule* p0, int p1)
+    public static unsafe HINSTANCE__* GetHInstanceAt(NativeStrings.CAtlBaseModule* pModule, int i)
     {
-        return p1 == 0 ? *(HINSTANCE__**)((byte*)p0 + 4) : null;
+        return i == 0 ? *(HINSTANCE__**)((byte*)pModule + 4) : null;
     }
 }

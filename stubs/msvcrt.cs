@@ -11,24 +11,24 @@ internal partial class Module1
 
     private static readonly int PointerCookie = new Random().Next(1, int.MaxValue);
 
-    public static unsafe void* malloc(uint p0)
+    public static unsafe void* malloc(uint size)
     {
-        IntPtr block = Marshal.AllocHGlobal((int)Math.Max(p0, 1U));
+        IntPtr block = Marshal.AllocHGlobal((int)Math.Max(size, 1U));
         lock (HeapBlockSizes)
         {
-            HeapBlockSizes[(int)block] = p0;
+            HeapBlockSizes[(int)block] = size;
         }
         return block.ToPointer();
     }
 
-    public static unsafe void* calloc(uint p0, uint p1)
+    public static unsafe void* calloc(uint count, uint size)
     {
-        return _recalloc(null, p0, p1);
+        return _recalloc(null, count, size);
     }
 
-    public static unsafe void* _recalloc(void* p0, uint p1, uint p2)
+    public static unsafe void* _recalloc(void* memblock, uint count, uint size)
     {
-        ulong bytes = (ulong)p1 * p2;
+        ulong bytes = (ulong)count * size;
         if (bytes > int.MaxValue)
         {
             return null;
@@ -37,11 +37,11 @@ internal partial class Module1
         IntPtr block;
         lock (HeapBlockSizes)
         {
-            if (p0 != null)
+            if (memblock != null)
             {
-                HeapBlockSizes.TryGetValue((int)p0, out oldSize);
-                HeapBlockSizes.Remove((int)p0);
-                block = Marshal.ReAllocHGlobal((IntPtr)p0, (IntPtr)Math.Max(bytes, 1UL));
+                HeapBlockSizes.TryGetValue((int)memblock, out oldSize);
+                HeapBlockSizes.Remove((int)memblock);
+                block = Marshal.ReAllocHGlobal((IntPtr)memblock, (IntPtr)Math.Max(bytes, 1UL));
             }
             else
             {
@@ -56,83 +56,83 @@ internal partial class Module1
         return block.ToPointer();
     }
 
-    public static unsafe void free(void* p0)
+    public static unsafe void free(void* memblock)
     {
-        if (p0 == null)
+        if (memblock == null)
         {
             return;
         }
         lock (HeapBlockSizes)
         {
-            HeapBlockSizes.Remove((int)p0);
+            HeapBlockSizes.Remove((int)memblock);
         }
-        Marshal.FreeHGlobal((IntPtr)p0);
+        Marshal.FreeHGlobal((IntPtr)memblock);
     }
 
-    public static unsafe void* @new(uint p0) => malloc(p0);
+    public static unsafe void* @new(uint size) => malloc(size);
 
-    public static unsafe void* NewArray(uint p0) => malloc(p0);
+    public static unsafe void* NewArray(uint size) => malloc(size);
 
-    public static unsafe void delete(void* p0) => free(p0);
+    public static unsafe void delete(void* block) => free(block);
 
-    public static unsafe void DeleteArray(void* p0) => free(p0);
+    public static unsafe void DeleteArray(void* block) => free(block);
 
     /// <summary>
     /// 0 on success; 22 (EINVAL) for a null pointer and 34 (ERANGE) when the destination is too
     /// small, after clearing the destination.
     /// </summary>
-    public static unsafe int memcpy_s(void* p0, uint p1, void* p2, uint p3)
+    public static unsafe int memcpy_s(void* dest, uint destSize, void* src, uint count)
     {
-        if (p3 == 0U)
+        if (count == 0U)
         {
             return 0;
         }
-        if (p0 == null)
+        if (dest == null)
         {
             return 22;
         }
-        if (p2 == null || p1 < p3)
+        if (src == null || destSize < count)
         {
-            for (uint index = 0U; index < p1; index++)
+            for (uint index = 0U; index < destSize; index++)
             {
-                ((byte*)p0)[index] = 0;
+                ((byte*)dest)[index] = 0;
             }
-            return p2 == null ? 22 : 34;
+            return src == null ? 22 : 34;
         }
-        Buffer.MemoryCopy(p2, p0, p1, p3);
+        Buffer.MemoryCopy(src, dest, destSize, count);
         return 0;
     }
 
     /// <summary>
     /// Like memcpy_s, for overlapping blocks, and the destination is left as it was on an error.
     /// </summary>
-    public static unsafe int memmove_s(void* p0, uint p1, void* p2, uint p3)
+    public static unsafe int memmove_s(void* dest, uint destSize, void* src, uint count)
     {
-        if (p3 == 0U)
+        if (count == 0U)
         {
             return 0;
         }
-        if (p0 == null || p2 == null)
+        if (dest == null || src == null)
         {
             return 22;
         }
-        if (p1 < p3)
+        if (destSize < count)
         {
             return 34;
         }
         // Copies from the end when the destination lies above the source, so overlap is safe.
-        byte* destination = (byte*)p0;
-        byte* source = (byte*)p2;
+        byte* destination = (byte*)dest;
+        byte* source = (byte*)src;
         if (destination > source)
         {
-            for (uint index = p3; index > 0U; index--)
+            for (uint index = count; index > 0U; index--)
             {
                 destination[index - 1U] = source[index - 1U];
             }
         }
         else
         {
-            for (uint index = 0U; index < p3; index++)
+            for (uint index = 0U; index < count; index++)
             {
                 destination[index] = source[index];
             }
@@ -140,27 +140,27 @@ internal partial class Module1
         return 0;
     }
 
-    public static int iswspace(ushort p0) => char.IsWhiteSpace((char)p0) ? 8 : 0;
+    public static int iswspace(ushort c) => char.IsWhiteSpace((char)c) ? 8 : 0;
 
     /// <summary>
-    /// Lowers a terminated string of at most p1 units in place; 22 (EINVAL) if it has no end there.
+    /// Lowers a terminated string of at most numberOfElements units in place; 22 (EINVAL) if it has no end there.
     /// </summary>
-    public static unsafe int _wcslwr_s(char* p0, uint p1)
+    public static unsafe int _wcslwr_s(char* str, uint numberOfElements)
     {
-        for (uint index = 0U; p0 != null && index < p1; index++)
+        for (uint index = 0U; str != null && index < numberOfElements; index++)
         {
-            if (p0[index] == '\0')
+            if (str[index] == '\0')
             {
                 return 0;
             }
-            p0[index] = char.ToLowerInvariant(p0[index]);
+            str[index] = char.ToLowerInvariant(str[index]);
         }
         return 22;
     }
 
-    public static unsafe void* _encode_pointer(void* p0) => (void*)((int)p0 ^ PointerCookie);
+    public static unsafe void* _encode_pointer(void* ptr) => (void*)((int)ptr ^ PointerCookie);
 
-    public static unsafe void* _decode_pointer(void* p0) => (void*)((int)p0 ^ PointerCookie);
+    public static unsafe void* _decode_pointer(void* ptr) => (void*)((int)ptr ^ PointerCookie);
 
     /// <summary>
     /// The C runtime's exit work that is left without a native image: flushing the standard streams.

@@ -10,7 +10,7 @@ internal partial class Module1
     /// <summary>
     /// S_OK (0) for the thread's first initialisation, S_FALSE (1) for the later ones.
     /// </summary>
-    public static unsafe int CoInitialize(void* p0) => ComInitializations++ == 0 ? 0 : 1;
+    public static unsafe int CoInitialize(void* pvReserved) => ComInitializations++ == 0 ? 0 : 1;
 
     public static void CoUninitialize()
     {

@@ -4,11 +4,11 @@ using System.Runtime.InteropServices;
 
 internal partial class Module1
 {
-    public static unsafe void SysFreeString(char* p0)
+    public static unsafe void SysFreeString(char* bstrString)
     {
-        if (p0 != null)
+        if (bstrString != null)
         {
-            Marshal.FreeBSTR((IntPtr)p0);
+            Marshal.FreeBSTR((IntPtr)bstrString);
         }
     }
 }

@@ -225,18 +225,18 @@ internal partial class Module1
     }
 
     // A failed stage: its message, and the cause.
-    public static void ThrowModuleLoadException(string p0, Exception p1) => throw new FileLoadException(p0, p1);
+    public static void ThrowModuleLoadException(string message, Exception innerException) => throw new FileLoadException(message, innerException);
 
-    public static void ThrowModuleLoadException(string p0) => throw new FileLoadException(p0);
+    public static void ThrowModuleLoadException(string message) => throw new FileLoadException(message);
 
     // The cleanup after a failed start failed too: both exceptions.
-    public static void ThrowNestedModuleLoadException(Exception p0, Exception p1) => throw new AggregateException(
-        "A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", p0, p1);
+    public static void ThrowNestedModuleLoadException(Exception innerException, Exception nestedException) => throw new AggregateException(
+        "A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
 
     // Runs the handler when the domain unloads or the process exits.
-    public static void RegisterModuleUninitializer(EventHandler p0)
+    public static void RegisterModuleUninitializer(EventHandler handler)
     {
-        AppDomain.CurrentDomain.DomainUnload += p0;
-        AppDomain.CurrentDomain.ProcessExit += p0;
+        AppDomain.CurrentDomain.DomainUnload += handler;
+        AppDomain.CurrentDomain.ProcessExit += handler;
     }
 }
